@@ -1,0 +1,16 @@
+namespace KactusDiscovery
+{
+	using System.ServiceModel;
+
+	public class ServiceWrapper<T>
+	{
+		public T Channel { get; private set; }
+
+		// valueA: host del servidor de aplicaciones; valueB: su puerto.
+		public ServiceWrapper(string valueA, string valueB)
+		{
+			var factory = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None), new EndpointAddress("net.tcp://" + valueA + ":" + valueB + "/" + typeof(T).Name));
+			Channel = factory.CreateChannel();
+		}
+	}
+}
