@@ -62,7 +62,7 @@ namespace AppServerComBridge.Tests
 			Assert.Equal("Usuario requerido", error);
 
 			host.Abort();
-			Assert.Equal(0, proxy.ProgramLogin(new object[] { "admin", "secreto" }, out datos, out error));
+			Assert.Equal(1, proxy.ProgramLogin(new object[] { "admin", "secreto" }, out datos, out error));
 			Assert.Equal(0, datos);
 			Assert.NotEmpty(error);
 		}
@@ -139,9 +139,16 @@ namespace AppServerComBridge.Tests
 			object parametros = DBNull.Value;
 			Assert.Equal(delta, proxy.AS_GetRecords("reconexion", 1, out cantidad, 0, "", ref parametros, ref ownerData));
 
+			// Under Mono the first call after the server drops ends in TimeoutException, as when a reply never comes:
+			// updates and SQL are then not resent, as the server may have applied them, but the session is restored.
+			ReiniciarServidor();
+			Assert.Throws<COMException>(() => proxy.AS_ApplyUpdates("reconexion", new byte[] { 1 }, -1, out cantidad, ref ownerData));
+			Assert.Equal(delta, proxy.AS_GetRecords("reconexion", 1, out cantidad, 0, "", ref parametros, ref ownerData));
+
 			ReiniciarServidor();
 			object salida;
 			string error;
+			Assert.Throws<COMException>(() => proxy.EjecutarSQL(new object[] { "select 1" }, out salida, out error));
 			Assert.Equal(0, proxy.EjecutarSQL(new object[] { "select 1" }, out salida, out error));
 			Assert.Equal(new object[] { "select 1" }, salida);
 		}

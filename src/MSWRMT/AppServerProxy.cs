@@ -58,16 +58,10 @@ namespace AppServerComBridge
 				}
 				return totalRetorno;
 			}
-			catch (TimeoutException)
+			catch (TimeoutException ex)
 			{
 				InicializaServer();
-
-				totalRetorno = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-				if (totalRetorno == null)
-				{
-					return DBNull.Value;
-				}
-				return totalRetorno;
+				throw new COMException(ex.GetType().FullName + Message);
 			}
 			catch (Exception ex)
 			{
@@ -304,13 +298,13 @@ namespace AppServerComBridge
 			{
 				p_data_out = (object)0;
 				p_txtError = ex.Message;
-				return 0;
+				return 1;
 			}
 			catch (TimeoutException ex)
 			{
 				p_data_out = (object)0;
 				p_txtError = ex.Message;
-				return 0;
+				return 1;
 			}
 			catch (Exception ex)
 			{
@@ -513,15 +507,10 @@ namespace AppServerComBridge
 				pDataOUT = (object)ret_arrData;
 				return codRetorno;
 			}
-			catch (TimeoutException)
+			catch (TimeoutException ex)
 			{
 				InicializaServer();
-				var arrData = (object[])pDataIN;
-				object[] ret_arrData;
-				int codRetorno;
-				codRetorno = com.EjecutarSQL(arrData, out ret_arrData, out pStError);
-				pDataOUT = (object)ret_arrData;
-				return codRetorno;
+				throw new COMException(ex.GetType().FullName + "  " + Message);
 			}
 			catch (Exception ex)
 			{
