@@ -6,10 +6,9 @@ namespace KactusDiscovery
 	{
 		public T Channel { get; private set; }
 
-		// valueA: host del servidor de aplicaciones; valueB: su puerto.
-		public ServiceWrapper(string valueA, string valueB)
+		public ServiceWrapper(string servidor, string puerto)
 		{
-			var factory = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None), new EndpointAddress("net.tcp://" + valueA + ":" + valueB + "/" + typeof(T).Name));
+			var factory = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None), new EndpointAddress("net.tcp://" + servidor + ":" + puerto + "/" + typeof(T).Name));
 			Channel = factory.CreateChannel();
 		}
 	}

@@ -15,8 +15,8 @@ namespace AppServerComBridge
 		private object g_data_in;
 		private object g_data_out;
 		private string g_Txterror;
-		private string g_valueA;
-		private string g_valueB;
+		private string g_servidor;
+		private string g_puerto;
 
 		public AppServerProxy()
 		{
@@ -24,7 +24,7 @@ namespace AppServerComBridge
 
 		private void InicializaServer()
 		{
-			Set_Appserver(g_valueA, g_valueB);
+			Set_Appserver(g_servidor, g_puerto);
 			if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
 			{
 				throw new COMException(g_Txterror);
@@ -264,11 +264,11 @@ namespace AppServerComBridge
 
 		#endregion IAppServerClass Members
 
-		public void Set_Appserver(string valueA, string valueB)
+		public void Set_Appserver(string servidor, string puerto)
 		{
-			g_valueA = valueA;
-			g_valueB = valueB;
-			var wrapper = new KactusDiscovery.ServiceWrapper<IAppServerWcf>(valueA, valueB);
+			g_servidor = servidor;
+			g_puerto = puerto;
+			var wrapper = new KactusDiscovery.ServiceWrapper<IAppServerWcf>(servidor, puerto);
 			com = wrapper.Channel;
 		}
 

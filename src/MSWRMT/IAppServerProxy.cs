@@ -6,7 +6,7 @@ namespace AppServerComBridge
 {
 	[ComVisible(true), Guid("A37DC8C2-0FAE-4B51-95FB-138727AF7DC7")]
 	public interface IAppServerProxy
-	{   void Set_Appserver(string valueA, string valueB);
+	{   void Set_Appserver(string servidor, string puerto);
 		Int32 ProgramLogin(Object p_data_in, out Object p_data_out, out String p_txtError);
 		Int32 Generic(Object pDataIN, out Object pDataOUT);
 		DateTime BuscarFechaServidor();
