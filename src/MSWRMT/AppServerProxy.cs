@@ -79,21 +79,21 @@ namespace AppServerComBridge
 			{
 				Params = "";
 			}
-			object[] miOwnerData;
+			object[] miParams;
 			if ((Params is object[]) && !(Params is DBNull))
 			{
-				miOwnerData = (object[])Params;
+				miParams = (object[])Params;
 			}
 			else
 			{
-				miOwnerData = new object[1];
-				miOwnerData[0] = Params;
+				miParams = new object[1];
+				miParams[0] = Params;
 			}
 
 			object totalRetorno;
 			try
 			{
-				totalRetorno = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref miOwnerData, ref OwnerData);
+				totalRetorno = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref miParams, ref OwnerData);
 				Params = "";
 				return totalRetorno;
 
@@ -106,14 +106,14 @@ namespace AppServerComBridge
 			catch (System.ServiceModel.CommunicationException)
 			{
 				InicializaServer();
-				totalRetorno = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref miOwnerData, ref OwnerData);
+				totalRetorno = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref miParams, ref OwnerData);
 				Params = "";
 				return totalRetorno;
 			}
 			catch (TimeoutException)
 			{
 				InicializaServer();
-				totalRetorno = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref miOwnerData, ref OwnerData);
+				totalRetorno = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref miParams, ref OwnerData);
 				Params = "";
 				return totalRetorno;
 			}
