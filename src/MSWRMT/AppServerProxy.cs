@@ -287,7 +287,7 @@ namespace AppServerComBridge
 				object[] totalRetorno;
 				int codRetorno;
 				codRetorno = com.ProgramLogin(arrData, out totalRetorno, out p_txtError);
-				p_data_out = (object)totalRetorno;
+				p_data_out = totalRetorno;
 				return codRetorno;
 			}
 			catch (System.ServiceModel.FaultException ex)
@@ -296,13 +296,13 @@ namespace AppServerComBridge
 			}
 			catch (System.ServiceModel.CommunicationException ex)
 			{
-				p_data_out = (object)0;
+				p_data_out = 0;
 				p_txtError = ex.Message;
 				return 1;
 			}
 			catch (TimeoutException ex)
 			{
-				p_data_out = (object)0;
+				p_data_out = 0;
 				p_txtError = ex.Message;
 				return 1;
 			}
@@ -330,7 +330,7 @@ namespace AppServerComBridge
 				object[] totalRetorno;
 				int codRetorno;
 				codRetorno = com.Generic(arrData, out totalRetorno);
-				pDataOUT = (object)totalRetorno;
+				pDataOUT = totalRetorno;
 				return codRetorno;
 			}
 			catch (System.ServiceModel.FaultException ex)
@@ -405,7 +405,7 @@ namespace AppServerComBridge
 				var arrPrograma = (object[])pArrPrograma;
 				object[] retArrData;
 				com.BuscarPathProgramaArreglo(arrPrograma, pStParams, pStTipUsua, pStCodUsua, out retArrData);
-				pDataOUT = (object)retArrData;
+				pDataOUT = retArrData;
 			}
 
 			catch (System.ServiceModel.FaultException ex)
@@ -431,10 +431,7 @@ namespace AppServerComBridge
 			try
 			{
 				var arrData = (object[])pDataIN;
-
-				int codRetorno;
-				codRetorno = com.GenerarRMT(arrData);
-				return codRetorno;
+				return com.GenerarRMT(arrData);
 			}
 			catch (System.ServiceModel.FaultException ex)
 			{
@@ -488,7 +485,7 @@ namespace AppServerComBridge
 				object[] ret_arrData;
 				int codRetorno;
 				codRetorno = com.EjecutarSQL(arrData, out ret_arrData, out pStError);
-				pDataOUT = (object)ret_arrData;
+				pDataOUT = ret_arrData;
 
 				return codRetorno;
 			}
@@ -504,7 +501,7 @@ namespace AppServerComBridge
 				object[] ret_arrData;
 				int codRetorno;
 				codRetorno = com.EjecutarSQL(arrData, out ret_arrData, out pStError);
-				pDataOUT = (object)ret_arrData;
+				pDataOUT = ret_arrData;
 				return codRetorno;
 			}
 			catch (TimeoutException ex)
